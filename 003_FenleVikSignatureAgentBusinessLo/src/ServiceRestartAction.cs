@@ -1,0 +1,9 @@
+namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
+{
+    public enum ServiceRestartAction
+    {
+        Restart,
+        StopOnly,
+        StartOnly
+    }
+}
