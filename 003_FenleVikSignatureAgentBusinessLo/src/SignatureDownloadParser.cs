@@ -70,7 +70,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
                         if (stripEmailPathPrefix != null && entryFilename.StartsWith(stripEmailPathPrefix, StringComparison.InvariantCultureIgnoreCase))
                         {
                             entryFilename = entryFilename.Substring(stripEmailPathPrefix.Length, entryFilename.Length - stripEmailPathPrefix.Length)
-                                .TrimStart('\\');
+                                .TrimStart(Path.DirectorySeparatorChar);
                         }
                         
                         string filename;

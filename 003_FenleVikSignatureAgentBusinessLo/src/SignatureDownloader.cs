@@ -72,7 +72,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
                 string url;
                 if (!downloadAll && AgentConfiguration.Current.LastDownloadServerTime != null)
                 {
-                    url = this.SignatureDownloadUrl + "?lastModified=" + AgentConfiguration.Current.LastDownloadServerTime.Value.ToString("yyyy-MM-dd%20HH:mm:ss");
+                    url = this.SignatureDownloadUrl + "?lastModified=" + AgentConfiguration.Current.LastDownloadServerTime.Value.ToString("yyyy-MM-dd'%20'HH:mm:ss");
                 }
                 else
                 {

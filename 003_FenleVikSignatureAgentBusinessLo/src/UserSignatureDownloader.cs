@@ -72,7 +72,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
 
                 if (DeploymentToolConfiguration.Current.LastDownloadServerTime != null)
                 {
-                    requestUri = requestUri + "?lastModified=" + DeploymentToolConfiguration.Current.LastDownloadServerTime.Value.ToString("yyyy-MM-dd%20HH:mm:ss");
+                    requestUri = requestUri + "?lastModified=" + DeploymentToolConfiguration.Current.LastDownloadServerTime.Value.ToString("yyyy-MM-dd'%20'HH:mm:ss");
                 }
 
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
@@ -345,8 +345,8 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
             try
             {
                 AppConfiguration config = AppConfiguration.DefaultInstance;
-                if (config.DefaultAddressPolicy == DefaultAddressPolicy.AlwaysUpdate ||
-                    config.DefaultAddressPolicy == DefaultAddressPolicy.UpdateOnlyIfFirstRun &&
+                if (config.DefaultAddressPolicy == DefaultAddressPolicy.Always ||
+                    config.DefaultAddressPolicy == DefaultAddressPolicy.FirstRun &&
                     DeploymentToolConfiguration.Current.IsFirstRun)
                 {
                     var profileName = GetDefaultProfileName();
