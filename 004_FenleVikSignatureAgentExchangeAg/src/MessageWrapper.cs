@@ -95,7 +95,7 @@ namespace FenleVik.SignatureAgent.ExchangeAgent
                 {
                     var body = emailMessage.Body;
                     var encoding = Encoding.GetEncoding(body.CharsetName);
-                    var bodyFormat = body.BodyFormat;
+                    var bodyFormat = (MessageBodyFormat)body.BodyFormat;
                     using (var rawStream = body.GetContentReadStream())
                     using (var mergedStream = body.GetContentWriteStream())
                     using (var messageParser = MessageParserFactory.Current.GetMessageParser(bodyFormat, rawStream, mergedStream, encoding))
@@ -132,7 +132,7 @@ namespace FenleVik.SignatureAgent.ExchangeAgent
 
             var body2 = emailMessage.Body;
             var encoding2 = Encoding.GetEncoding(body2.CharsetName);
-            var bodyFormat2 = body2.BodyFormat;
+            var bodyFormat2 = (MessageBodyFormat)body2.BodyFormat;
 
             using (
                 var messageParser = MessageParserFactory
