@@ -120,7 +120,8 @@ namespace SignatureServer
             {
                 using (var zip = new ZipArchive(memoryStream, ZipArchiveMode.Create))
                 {
-                    foreach (var file in files.Where(f => File.GetLastWriteTimeUtc(f) > lastModified))
+                    // Times are compared to the second, as timestamp.txt holds them.
+                    foreach (var file in files.Where(f => File.GetLastWriteTimeUtc(f).AddTicks(-(File.GetLastWriteTimeUtc(f).Ticks % TimeSpan.TicksPerSecond)) > lastModified))
                     {
                         zip.CreateEntryFromFile(file, file.Substring(root.Length + 1).Replace(Path.DirectorySeparatorChar, '/'));
                     }
