@@ -1,17 +1,10 @@
 using System;
 using System.IO;
-using System.Reflection;
 using FenleVik.SignatureAgent.BusinessLogic;
 using Xunit;
 
 public class ConfigurationTests
 {
-    private static T ReadAgain<T>()
-    {
-        typeof(T).GetField("current", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        return (T)typeof(T).GetProperty("Current").GetValue(null);
-    }
-
     [Fact]
     public void AgentSettingsRoundTripWithEncryptedPassword()
     {
@@ -28,7 +21,7 @@ public class ConfigurationTests
         settings.SaveChanges();
 
         Assert.DoesNotContain("secret", File.ReadAllText(AgentConfiguration.FileName));
-        var loaded = ReadAgain<AgentConfiguration>();
+        var loaded = TestSupport.Reload<AgentConfiguration>();
         Assert.NotSame(settings, loaded);
         Assert.Equal("secret", loaded.Office365PasswordDecrypted);
         Assert.Contains("example.com", loaded.InternalDomains);
@@ -65,7 +58,7 @@ public class ConfigurationTests
         settings.SecondaryEmailAddress = "other@example.com";
         settings.SaveChanges();
 
-        var loaded = ReadAgain<DeploymentToolConfiguration>();
+        var loaded = TestSupport.Reload<DeploymentToolConfiguration>();
         Assert.Equal(24, loaded.DownloadIntervalHours);
         Assert.Equal("other@example.com", loaded.SecondaryEmailAddress);
     }
@@ -94,7 +87,7 @@ public class ConfigurationTests
 
         var text = File.ReadAllText(GoogleAppsConfiguration.FileName);
         Assert.DoesNotContain("client-secret", text);
-        var loaded = ReadAgain<GoogleAppsConfiguration>();
+        var loaded = TestSupport.Reload<GoogleAppsConfiguration>();
         Assert.True(loaded.IsGoogleAppsAuthInfoAvailable);
         Assert.Equal("client-secret", loaded.GoogleAppsClientSecretDecrypted);
         Assert.Equal("refresh-token", loaded.GoogleAppsRefreshTokenDecrypted);

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -24,6 +25,13 @@ internal static class TestSupport
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllText(path, text);
         return path;
+    }
+
+    /// <summary>Drops a settings singleton so that the next read loads its file again.</summary>
+    public static T Reload<T>()
+    {
+        typeof(T).GetField("current", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        return (T)typeof(T).GetProperty("Current").GetValue(null);
     }
 
     public static int FreePort()
