@@ -67,6 +67,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>The folder of a mailbox the signed-in account may open.</summary>
         internal string MailboxFolder(string mailbox)
         {
+            Authenticate();
             var folder = Path.Combine(Root, mailbox);
             if (!Directory.Exists(folder))
             {
@@ -79,13 +80,17 @@ namespace Microsoft.Exchange.WebServices.Data
             return folder;
         }
 
-        public GetSearchableMailboxesResponse GetSearchableMailboxes(string searchFilter, bool expandGroupMembership)
+        private void Authenticate()
         {
             if (Credentials == null || !Credentials.IsAccepted(Root))
             {
                 throw new ServiceRequestException("The request failed. The remote server returned an error: (401) Unauthorized.");
             }
+        }
 
+        public GetSearchableMailboxesResponse GetSearchableMailboxes(string searchFilter, bool expandGroupMembership)
+        {
+            Authenticate();
             return new GetSearchableMailboxesResponse
             {
                 SearchableMailboxes = Directory.GetDirectories(Root)
