@@ -77,7 +77,8 @@ public class ConfigurationTests
     [Fact]
     public void GoogleAppsSecretsRoundTripEncrypted()
     {
-        var settings = GoogleAppsConfiguration.Current;
+        File.Delete(GoogleAppsConfiguration.FileName);
+        var settings = TestSupport.Reload<GoogleAppsConfiguration>();
         Assert.False(settings.IsGoogleAppsAuthInfoAvailable);
         settings.GoogleAppsClientIdDecrypted = "client-id";
         settings.GoogleAppsClientSecretDecrypted = "client-secret";

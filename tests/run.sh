@@ -5,4 +5,5 @@ cd "$(dirname "$0")/.."
 export DOTNET_CLI_HOME="${DOTNET_CLI_HOME:-$HOME}" NUGET_PACKAGES="${NUGET_PACKAGES:-$HOME/.nuget/packages}"
 home=$(mktemp -d)
 trap 'rm -rf "$home"' EXIT
-HOME="$home" XDG_CONFIG_HOME="$home/.config" MONO_IOMAP=all dotnet test SignatureAgent.sln "$@"
+mkdir -p "$home/tmp"
+HOME="$home" XDG_CONFIG_HOME="$home/.config" TMPDIR="$home/tmp" MONO_IOMAP=all dotnet test SignatureAgent.sln "$@"

@@ -23,6 +23,8 @@ if [ ! -f "$certs/server.pfx" ]; then
     -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -out "$certs/server.pfx"
 fi
 
-cp "$certs/ca.crt" /usr/local/share/ca-certificates/signature-service-stand-in.crt
+# Named by its fingerprint, so that the authorities of several checkouts stay trusted side by side.
+fingerprint=$(openssl x509 -in "$certs/ca.crt" -noout -fingerprint -sha1 | tr -dc '0-9A-F' | cut -c 1-16)
+cp "$certs/ca.crt" "/usr/local/share/ca-certificates/signature-service-stand-in-$fingerprint.crt"
 update-ca-certificates >/dev/null 2>&1
 cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
