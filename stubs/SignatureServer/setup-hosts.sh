@@ -11,7 +11,8 @@ grep -q "bundle.sigservice.example" /etc/hosts || echo "127.0.0.1 $names" >> /et
 
 if [ ! -f "$certs/server.pfx" ]; then
   mkdir -p "$certs"
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Signature Service Stand-in CA" \
+  # Mono's store files authorities by subject, so each checkout's authority gets a subject of its own.
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Signature Service Stand-in CA/OU=$(openssl rand -hex 8)" \
     -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" \
     -keyout "$certs/ca.key" -out "$certs/ca.crt" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=signatures.example" -keyout "$certs/server.key" -out "$certs/server.csr" 2>/dev/null
