@@ -120,8 +120,8 @@ namespace SignatureServer
             {
                 using (var zip = new ZipArchive(memoryStream, ZipArchiveMode.Create))
                 {
-                    // Times are compared to the second, as timestamp.txt holds them.
-                    foreach (var file in files.Where(f => File.GetLastWriteTimeUtc(f).AddTicks(-(File.GetLastWriteTimeUtc(f).Ticks % TimeSpan.TicksPerSecond)) > lastModified))
+                    // Times are compared to the second, as timestamp.txt holds them: changed after means a later second.
+                    foreach (var file in files.Where(f => File.GetLastWriteTimeUtc(f) >= lastModified.AddSeconds(1)))
                     {
                         zip.CreateEntryFromFile(file, file.Substring(root.Length + 1).Replace(Path.DirectorySeparatorChar, '/'));
                     }
