@@ -77,6 +77,22 @@ public class AutoUpdateTests
     }
 
     [Fact]
+    public void DownloadFailsWithTheLibrarysExceptionWhenTheServerIsGone()
+    {
+        var client = new AutoUpdateClient { SynchronizationContext = new SynchronizationContext() };
+        using (var service = StartUpdateService("2.0.0"))
+        {
+            client.GetUpdateInfo().Wait();
+            service.Kill();
+            service.WaitForExit();
+        }
+
+        var failure = Assert.Throws<AggregateException>(() => client.DownloadUpdate().Wait());
+        Assert.IsType<AutoUpdateException>(failure.InnerException);
+        Assert.StartsWith("Unable to download the update. ", failure.InnerException.Message);
+    }
+
+    [Fact]
     public void InstallerGetsTheArgumentsAndReinstallModeOnADowngrade()
     {
         var log = Path.Combine(TestSupport.NewFolder(), "msiexec.log");

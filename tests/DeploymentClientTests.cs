@@ -150,4 +150,18 @@ public class DeploymentClientTests
         Assert.Equal("<b>Ann</b>", File.ReadAllText(Path.Combine(mailSettings, "example.com", "ann.htm")));
         Assert.False(downloader.PushToCloudService(new GoogleAppsService(), "ann@example.com", "Missing"));
     }
+
+    [Fact]
+    public void GoogleAppsPushWithoutASavedTokenReportsFailure()
+    {
+        var mailSettings = TestSupport.NewFolder();
+        Environment.SetEnvironmentVariable("FENLEVIK_GMAIL_ROOT", mailSettings);
+        File.Delete(GoogleAppsConfiguration.FileName);
+        TestSupport.Reload<GoogleAppsConfiguration>();
+        TestSupport.Write(UserSignatureDownloader.SignatureFilesFolder, "signature.htm", "<b>Ann</b>");
+        TestSupport.Write(UserSignatureDownloader.SignatureFilesFolder, "signature.txt", "Ann");
+
+        Assert.False(new UserSignatureDownloader().PushToCloudService(new GoogleAppsService(), "ann@example.com"));
+        Assert.False(File.Exists(Path.Combine(mailSettings, "example.com", "ann.htm")));
+    }
 }

@@ -187,7 +187,7 @@ namespace FenleVik.SignatureAgent.AutoUpdate
 
                 using (var httpClient = HttpClientFactory.CreateHttpClient())
                 {
-                    HttpResponseMessage response = httpClient.GetAsync(downloadUrl).Result;
+                    HttpResponseMessage response = httpClient.GetAsync(downloadUrl).GetAwaiter().GetResult();
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
                         using (var responseStream = response.Content.ReadAsStreamAsync().Result)

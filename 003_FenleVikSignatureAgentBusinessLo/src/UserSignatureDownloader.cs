@@ -698,8 +698,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
 
                 try
                 {
-                    cloudEmailService.SetSignatures(emailAddress, htmlData, textData);
-                    return true;
+                    return cloudEmailService.SetSignatures(emailAddress, htmlData, textData);
                 }
                 catch (Exception e)
                 {
