@@ -26,6 +26,16 @@ public class DeploymentClientTests
         return TestSupport.Reload<DeploymentToolConfiguration>();
     }
 
+    /// <summary>Points the Google stand-in at a new folder and puts Ann's signature files where pushes read them.</summary>
+    private static string GoogleMailSettingsWithSignatureFiles()
+    {
+        var mailSettings = TestSupport.NewFolder();
+        Environment.SetEnvironmentVariable("FENLEVIK_GMAIL_ROOT", mailSettings);
+        TestSupport.Write(UserSignatureDownloader.SignatureFilesFolder, "signature.htm", "<b>Ann</b>");
+        TestSupport.Write(UserSignatureDownloader.SignatureFilesFolder, "signature.txt", "Ann");
+        return mailSettings;
+    }
+
     [Fact]
     public void ValidateAsksTheSignatureServiceForEachAddress()
     {
@@ -131,10 +141,7 @@ public class DeploymentClientTests
     [Fact]
     public void GoogleAppsAccessCodeIsCheckedAndThePushLandsInTheMailbox()
     {
-        var mailSettings = TestSupport.NewFolder();
-        Environment.SetEnvironmentVariable("FENLEVIK_GMAIL_ROOT", mailSettings);
-        TestSupport.Write(UserSignatureDownloader.SignatureFilesFolder, "signature.htm", "<b>Ann</b>");
-        TestSupport.Write(UserSignatureDownloader.SignatureFilesFolder, "signature.txt", "Ann");
+        var mailSettings = GoogleMailSettingsWithSignatureFiles();
 
         var url = GoogleAppsService.GetAuthorizationUrl("client-1", "secret");
         Assert.Contains("client_id=client-1", url);
@@ -154,12 +161,9 @@ public class DeploymentClientTests
     [Fact]
     public void GoogleAppsPushWithoutASavedTokenReportsFailure()
     {
-        var mailSettings = TestSupport.NewFolder();
-        Environment.SetEnvironmentVariable("FENLEVIK_GMAIL_ROOT", mailSettings);
+        var mailSettings = GoogleMailSettingsWithSignatureFiles();
         File.Delete(GoogleAppsConfiguration.FileName);
         TestSupport.Reload<GoogleAppsConfiguration>();
-        TestSupport.Write(UserSignatureDownloader.SignatureFilesFolder, "signature.htm", "<b>Ann</b>");
-        TestSupport.Write(UserSignatureDownloader.SignatureFilesFolder, "signature.txt", "Ann");
 
         Assert.False(new UserSignatureDownloader().PushToCloudService(new GoogleAppsService(), "ann@example.com"));
         Assert.False(File.Exists(Path.Combine(mailSettings, "example.com", "ann.htm")));
