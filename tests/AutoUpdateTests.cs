@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Text;
 using System.Threading;
 using FenleVik.SignatureAgent.AutoUpdate;
 using Xunit;
@@ -51,6 +53,19 @@ public class AutoUpdateTests
 
         var refused = Assert.Throws<AggregateException>(() => new AutoUpdateClient().GetUpdateInfo().Result);
         Assert.Equal("Unable to connect to the AutoUpdate service.", refused.InnerException.Message);
+
+        foreach (var body in new[] { "", "{" })
+        {
+            var port = TestSupport.FreePort();
+            AutoUpdateConfiguration.Current.Url = $"http://127.0.0.1:{port}/update";
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            listener.GetContextAsync().ContinueWith(context => context.Result.Response.Close(Encoding.UTF8.GetBytes(body), false));
+            var unreadable = Assert.Throws<AggregateException>(() => new AutoUpdateClient().GetUpdateInfo().Result);
+            listener.Stop();
+            Assert.IsType<AutoUpdateException>(unreadable.InnerException);
+        }
     }
 
     [Fact]

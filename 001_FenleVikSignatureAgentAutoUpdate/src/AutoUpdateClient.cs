@@ -135,7 +135,8 @@ namespace FenleVik.SignatureAgent.AutoUpdate
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
                             var content = await response.Content.ReadAsStringAsync();
-                            var autoUpdateResponse = JsonConvert.DeserializeObject<AutoUpdateResponse>(content);
+                            var autoUpdateResponse = JsonConvert.DeserializeObject<AutoUpdateResponse>(content)
+                                ?? throw new AutoUpdateException("Unable to connect to the AutoUpdate service. Empty response from server.");
                             downloadUrl = autoUpdateResponse.DownloadUrl;
                             fileHash = autoUpdateResponse.Hash;
                             return autoUpdateResponse;
@@ -150,6 +151,10 @@ namespace FenleVik.SignatureAgent.AutoUpdate
                         throw new AutoUpdateException("Unable to connect to the AutoUpdate service.", e);
                     }
                     catch (XmlException e)
+                    {
+                        throw new AutoUpdateException("Unable to connect to the AutoUpdate service.", e);
+                    }
+                    catch (JsonException e)
                     {
                         throw new AutoUpdateException("Unable to connect to the AutoUpdate service.", e);
                     }
