@@ -25,7 +25,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic
 
         private static readonly Mutex fileAccessMutex;
 
-        private static readonly Regex emailAddressRegex = new Regex(@"[^\s@]+?@[^\s@]+?\.[^\s@]+?");
+        private static readonly Regex emailAddressRegex = new Regex(@"^[^\s@]+?@[^\s@]+?\.[^\s@]+?$");
 
         private int downloadIntervalHours;
 

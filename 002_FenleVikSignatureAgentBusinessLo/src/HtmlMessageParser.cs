@@ -89,8 +89,8 @@ namespace FenleVik.SignatureAgent.BusinessLogic
             replySignatureHtml = this.PrepareSignature(replySignatureHtml);
 
             // Replace e-signature markers with the contents of their appropriate files
-            var finalBodyHtml = Regex.Replace(bodyHtml, ReplyESigRegex, replySignatureHtml, RegexOptions.Compiled);
-            finalBodyHtml = Regex.Replace(finalBodyHtml, ESigRegex, signatureHtml, RegexOptions.Compiled);
+            var finalBodyHtml = Regex.Replace(bodyHtml, ReplyESigRegex, replySignatureHtml.Replace("$", "$$"), RegexOptions.Compiled);
+            finalBodyHtml = Regex.Replace(finalBodyHtml, ESigRegex, signatureHtml.Replace("$", "$$"), RegexOptions.Compiled);
 
             Tracing.TraceInformation("Body substitution performed, writing back to message.");
 

@@ -14,7 +14,10 @@ namespace FenleVik.SignatureAgent.BusinessLogic
 
         static SentryHelper()
         {
-            ravenClient = new RavenClient(AppConfiguration.DefaultInstance.RavenDsn);
+            if (!string.IsNullOrEmpty(AppConfiguration.DefaultInstance.RavenDsn))
+            {
+                ravenClient = new RavenClient(AppConfiguration.DefaultInstance.RavenDsn);
+            }
         }
 
         [System.Diagnostics.DebuggerHidden]

@@ -107,21 +107,24 @@ namespace FenleVik.SignatureAgent.BusinessLogic
         /// </summary>
         private static void EnsureEventLogTraceListenerInstalled()
         {
-			if (TraceSwitch.TraceError && !Trace.Listeners.Contains(EventLogEventLogTraceListener))
-			{
-				try
+            lock (syncRoot)
+            {
+				if (TraceSwitch.TraceError && !Trace.Listeners.Contains(EventLogEventLogTraceListener))
 				{
-					// Added sanity check for appropriately created event source - must be created for the service by the installer/service running under admin privileges
-					if (EventLog.SourceExists(Tracing.EventLogSource))
+					try
 					{
-						Trace.Listeners.Add(EventLogEventLogTraceListener);
+						// Added sanity check for appropriately created event source - must be created for the service by the installer/service running under admin privileges
+						if (EventLog.SourceExists(Tracing.EventLogSource))
+						{
+							Trace.Listeners.Add(EventLogEventLogTraceListener);
+						}
+					}
+					catch (SecurityException exception)
+					{
+						SentryHelper.CaptureHandledException(exception);
 					}
 				}
-				catch (SecurityException exception)
-				{
-					SentryHelper.CaptureHandledException(exception);
-				}
-			}
+            }
         }
 
         /// <summary>
@@ -139,7 +142,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic
                     Trace.Flush();
                 }
             }
-            else
+            else if (TraceSwitch.TraceInfo)
             {
                 EnsureEventLogTraceListenerInstalled();
                 Trace.TraceInformation(message, arguments);
