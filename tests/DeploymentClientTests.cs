@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using FenleVik.SignatureAgent.BusinessLogic;
@@ -71,6 +72,7 @@ public class DeploymentClientTests
                 Assert.True(downloader.CanDownload());
                 downloader.DownloadSignature("ann@example.com");
                 Assert.False(downloader.CanDownload());
+                Assert.Equal(new[] { 20, 40 }, Enumerable.Range(3, 40).Where(tick => downloader.CanDownload()).ToArray());
                 Assert.Equal("<b>Ann</b>", File.ReadAllText(Path.Combine(folder, "signature.htm")));
 
                 var saved = TestSupport.Reload<DeploymentToolConfiguration>();

@@ -18,6 +18,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
         private const string ExchangeTransportServiceStartingMessage = "Starting Microsoft Exchange Transport Service (MsExchangeTransport)...";
         private const string SignatureDownloadServiceStoppingMessage = "Stopping FenleVik Signature Download Service (SignatureDownloadService)...";
         private const string SignatureDownloadServiceStartingMessage = "Starting FenleVik Signature Download Service (SignatureDownloadService)...";
+        private static readonly TimeSpan ServiceStartTimeout = TimeSpan.FromMinutes(5);
         private int percentageComplete;
         private int servicesAlreadyRestarted;
         private bool errorOccurred;
@@ -198,7 +199,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
             {
                 try
                 {
-                    var msExchangeTransportService = new ServiceController(MsExchangeTransportServiceName);
+                    using var msExchangeTransportService = new ServiceController(MsExchangeTransportServiceName);
 
                     if (this.ServiceRestartAction != ServiceRestartAction.StartOnly)
                     {
@@ -231,7 +232,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
                             startExchangeTransportServiceTimer.Start();
 
                             msExchangeTransportService.Start();
-                            msExchangeTransportService.WaitForStatus(ServiceControllerStatus.Running);
+                            msExchangeTransportService.WaitForStatus(ServiceControllerStatus.Running, ServiceStartTimeout);
                             startExchangeTransportServiceTimer.Stop();
 
                             this.percentageComplete = (int)Math.Round(100M / this.ServicesToRestart, 0);
@@ -268,7 +269,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
             {
                 try
                 {
-                    var fenleVikService = new ServiceController(SignatureDownloadServiceName);
+                    using var fenleVikService = new ServiceController(SignatureDownloadServiceName);
 
                     if (this.ServiceRestartAction != ServiceRestartAction.StartOnly)
                     {
@@ -315,7 +316,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
                             startSignatureDownloadServiceTimer.Start();
 
                             fenleVikService.Start();
-                            fenleVikService.WaitForStatus(ServiceControllerStatus.Running);
+                            fenleVikService.WaitForStatus(ServiceControllerStatus.Running, ServiceStartTimeout);
                             startSignatureDownloadServiceTimer.Stop();
 
                             this.percentageComplete = (int)Math.Round(100M / (this.ServicesToRestart - this.servicesAlreadyRestarted), 0);

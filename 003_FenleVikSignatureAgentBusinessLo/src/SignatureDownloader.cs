@@ -85,7 +85,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
                 request.UseDefaultCredentials = true;
 
                 request.UserAgent = AppConfiguration.UserAgent;
-                WebResponse response = request.GetResponse();
+                using WebResponse response = request.GetResponse();
                 var responseStream = response.GetResponseStream();
 
                 if (responseStream is not null)
@@ -178,6 +178,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
                 {
                     string errorMessage = "Could find any Office 365 mailboxes to set the signature on. Check that you have full permission to the mailboxes.";
                     errors.Add(errorMessage);
+                    return errors.ToArray();
                 }
             }
             catch (ServiceRequestException requestException)

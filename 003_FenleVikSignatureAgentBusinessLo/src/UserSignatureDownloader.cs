@@ -24,7 +24,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
 
             var checkDownloadNowIndicator = DeploymentToolConfiguration.Current.DownloadIntervalHours*20;
 
-            if (fiveMinuteBlocksElapsed == checkDownloadNowIndicator || isInitialDownloadSinceStart)
+            if (fiveMinuteBlocksElapsed >= checkDownloadNowIndicator || isInitialDownloadSinceStart)
             {
                 /**
                  * Disobey the rule if it is first time start
@@ -52,8 +52,9 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
                 else
                 {
                     /**
-                     * Not a first time start, download now
+                     * Not a first time start, download now and count the next interval from here
                      */
+                    fiveMinuteBlocksElapsed = 0;
                     return true;
                 }
             }
@@ -80,7 +81,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
                 httpWebRequest.UseDefaultCredentials = true;
                 httpWebRequest.UserAgent = AppConfiguration.UserAgent;
 
-                Stream responseStream = ((HttpWebResponse) httpWebRequest.GetResponse()).GetResponseStream();
+                using Stream responseStream = ((HttpWebResponse) httpWebRequest.GetResponse()).GetResponseStream();
 
                 if (responseStream != null)
                 {
@@ -383,8 +384,9 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
                         {
                             if (outlookSettingsKey != null)
                             {
-                                if (outlookSettingsKey.OpenSubKey(@"Mail") == null)
-                                    outlookSettingsKey.CreateSubKey(@"Mail");
+                                using (var existingMailKey = outlookSettingsKey.OpenSubKey(@"Mail"))
+                                    if (existingMailKey == null)
+                                        outlookSettingsKey.CreateSubKey(@"Mail")?.Dispose();
                                 using (var mailKey = outlookSettingsKey.OpenSubKey(@"Mail", true))
                                 {
                                     if (mailKey != null)
@@ -430,8 +432,9 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
                         {
                             if (outlookSettingsKey != null)
                             {
-                                if (outlookSettingsKey.OpenSubKey(@"Mail") == null)
-                                    outlookSettingsKey.CreateSubKey(@"Mail");
+                                using (var existingMailKey = outlookSettingsKey.OpenSubKey(@"Mail"))
+                                    if (existingMailKey == null)
+                                        outlookSettingsKey.CreateSubKey(@"Mail")?.Dispose();
                                 using (var mailKey = outlookSettingsKey.OpenSubKey(@"Mail", true))
                                 {
                                     if (mailKey != null)
@@ -477,8 +480,9 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
                         {
                             if (outlookSettingsKey != null)
                             {
-                                if (outlookSettingsKey.OpenSubKey(@"Mail") == null)
-                                    outlookSettingsKey.CreateSubKey(@"Mail");
+                                using (var existingMailKey = outlookSettingsKey.OpenSubKey(@"Mail"))
+                                    if (existingMailKey == null)
+                                        outlookSettingsKey.CreateSubKey(@"Mail")?.Dispose();
                                 using (var mailKey = outlookSettingsKey.OpenSubKey(@"Mail", true))
                                 {
                                     if (mailKey != null)
@@ -498,8 +502,9 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
                         {
                             if (outlookSettingsKey != null)
                             {
-                                if (outlookSettingsKey.OpenSubKey(@"Mail") == null)
-                                    outlookSettingsKey.CreateSubKey(@"Mail");
+                                using (var existingMailKey = outlookSettingsKey.OpenSubKey(@"Mail"))
+                                    if (existingMailKey == null)
+                                        outlookSettingsKey.CreateSubKey(@"Mail")?.Dispose();
                                 using (var mailKey = outlookSettingsKey.OpenSubKey(@"Mail", true))
                                 {
                                     if (mailKey != null)
@@ -542,7 +547,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
                     {
                         if (domainsKey != null)
                         {
-                            var stationeryCentralDomainKey = domainsKey.OpenSubKey("signature-images.example", true) ?? domainsKey.CreateSubKey("signature-images.example");
+                            using var stationeryCentralDomainKey = domainsKey.OpenSubKey("signature-images.example", true) ?? domainsKey.CreateSubKey("signature-images.example");
                             if (stationeryCentralDomainKey != null)
                             {
                                 stationeryCentralDomainKey.SetValue("https", 2, RegistryValueKind.DWord);
