@@ -68,6 +68,15 @@ public class ExchangeAgentTests
     }
 
     [Fact]
+    public void SenderFolderWithoutTheNeededSignatureLeavesTheBodyAlone()
+    {
+        TestSupport.Write(root, "eve-at-example.com/signature.htm", "<b>Eve</b>");
+        TestSupport.Write(root, "cid-at-example.com/reply-signature.htm", "<i>Cid replying</i>");
+        Assert.Equal(HtmlBody, Deliver("eve@example.com", "bob@example.com"));
+        Assert.Equal(HtmlBody, Deliver("cid@example.com", "x@other.org"));
+    }
+
+    [Fact]
     public void FilteredMessagesAreLeftUntouched()
     {
         Assert.Equal(HtmlBody, Deliver("ann@example.com", "x@other.org", isSystemMessage: true));

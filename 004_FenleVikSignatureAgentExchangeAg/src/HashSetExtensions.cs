@@ -8,7 +8,7 @@ namespace FenleVik.SignatureAgent.ExchangeAgent
     {
         public static bool Contains(this HashSet<string> target, string value, StringComparison stringComparison)
         {
-            return target.Any(s => s.IndexOf(value, stringComparison) >= 0);
+            return target.Any(s => string.Equals(s, value, stringComparison));
         }
     }
 }

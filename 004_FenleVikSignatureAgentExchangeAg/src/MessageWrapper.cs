@@ -134,13 +134,15 @@ namespace FenleVik.SignatureAgent.ExchangeAgent
             var encoding2 = Encoding.GetEncoding(body2.CharsetName);
             var bodyFormat2 = (MessageBodyFormat)body2.BodyFormat;
 
+            using (var rawStream2 = body2.GetContentReadStream())
+            using (var mergedStream2 = body2.GetContentWriteStream())
             using (
                 var messageParser = MessageParserFactory
                     .Current
                     .GetMessageParser(
                         bodyFormat2,
-                        body2.GetContentReadStream(),
-                        body2.GetContentWriteStream(),
+                        rawStream2,
+                        mergedStream2,
                         encoding2))
             {
                 if (IsInternalMessage)
@@ -150,6 +152,12 @@ namespace FenleVik.SignatureAgent.ExchangeAgent
                     var signaturePath = Path.Combine(
                         userSignatureFilesFolder,
                         "internal-signature." + messageParser.FileExtension);
+                    if (!File.Exists(signaturePath))
+                    {
+                        rawStream2.CopyTo(mergedStream2);
+                        Tracing.TraceError("Internal signature in {0} format does not exist for sender {1}.", messageParser.FileExtension, senderSmtpAddress);
+                        return;
+                    }
                     using (var signatureStream = new FileStream(signaturePath, FileMode.Open, FileAccess.Read))
                     {
                         messageParser.MergeSignatures(signatureStream, signatureStream);
@@ -163,6 +171,12 @@ namespace FenleVik.SignatureAgent.ExchangeAgent
                         userSignatureFilesFolder, "signature." + messageParser.FileExtension);
                     var replyingSignaturePath = Path.Combine(
                         userSignatureFilesFolder, "reply-signature." + messageParser.FileExtension);
+                    if (!File.Exists(defaultSignaturePath))
+                    {
+                        rawStream2.CopyTo(mergedStream2);
+                        Tracing.TraceError("Signature in {0} format does not exist for sender {1}.", messageParser.FileExtension, senderSmtpAddress);
+                        return;
+                    }
                     if (File.Exists(replyingSignaturePath))
                     {
                         Tracing.TraceInformation(
