@@ -196,5 +196,16 @@ namespace FenleVik.SignatureAgent.BusinessLogic
                 }
             }
         }
+
+        /// <summary>
+        /// Drops the changes that were not saved; the next read of <see cref="Current"/> loads the file again.
+        /// </summary>
+        public static void DiscardChanges()
+        {
+            lock (syncRoot)
+            {
+                current = null;
+            }
+        }
     }
 }

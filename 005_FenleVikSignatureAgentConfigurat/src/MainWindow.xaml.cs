@@ -220,6 +220,9 @@ namespace FenleVik.SignatureAgent.ConfigurationTool
             }
             else
             {
+                // The form keeps the values for correction; the shared configuration goes back to
+                // what was saved, so that Download All does not save them.
+                AgentConfiguration.DiscardChanges();
                 MessageBox.Show("The Configuration changes cannot be saved until the following errors are corrected:\r\n" + validationResult, "Signature Agent Configuration Tool", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
         }
@@ -282,6 +285,8 @@ namespace FenleVik.SignatureAgent.ConfigurationTool
                 // before saving.
                 var downloadService = new BusinessLogic.SignatureDownload.DownloadServiceController(this.signatureDownloadUrlTextBox.Text, this.office365EmailAddressTextBox.Text, this.office365PasswordBox.Password, false, true);
                 downloadService.ProgressChanged += serviceRestarter_ProgressChanged;
+                Exception downloadError = null;
+                downloadService.RunWorkerCompleted += (workerSender, workerArgs) => downloadError = workerArgs.Error;
                 downloadService.RunWorkerCompleted += serviceRestarter_RunWorkerCompleted;
                 downloadService.DownloadSignatures();
 
@@ -293,11 +298,14 @@ namespace FenleVik.SignatureAgent.ConfigurationTool
                 // run only after the worker has finished.
                 this.progressWindow.ShowDialog();
 
-                // The server and local download times are saved at once, independent of Save and
-                // Exit, with the local time recorded in UTC.
-                AgentConfiguration.Current.LastDownloadServerTime = downloadService.LastDownloadServerTime;
-                AgentConfiguration.Current.LastDownloadLocalTime = DateTime.UtcNow;
-                AgentConfiguration.Current.SaveChanges();
+                // After a successful download the server and local download times are saved at
+                // once, independent of Save and Exit, with the local time recorded in UTC.
+                if (downloadError == null)
+                {
+                    AgentConfiguration.Current.LastDownloadServerTime = downloadService.LastDownloadServerTime;
+                    AgentConfiguration.Current.LastDownloadLocalTime = DateTime.UtcNow;
+                    AgentConfiguration.Current.SaveChanges();
+                }
 
             } catch (WebException ex)
             {
