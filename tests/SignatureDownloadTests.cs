@@ -69,6 +69,18 @@ public class SignatureDownloadTests
                 }
                 Assert.Equal("<b>Ann, new title</b>", File.ReadAllText(Path.Combine(files, "ann-at-example.com", "signature.htm")));
                 Assert.False(File.Exists(Path.Combine(files, "bob-at-example.com", "signature.htm")));
+
+                Thread.Sleep(1100);
+                TestSupport.Write(server, "bob-at-example.com/signature.htm", "<b>Bob, new title</b>");
+                settings.DownloadIntervalHours = 2;
+                for (var tick = 1; tick <= 30; tick++)
+                {
+                    service.TimerCallback(null);
+                }
+                Assert.False(File.Exists(Path.Combine(files, "bob-at-example.com", "signature.htm")));
+                settings.DownloadIntervalHours = 1;
+                service.TimerCallback(null);
+                Assert.Equal("<b>Bob, new title</b>", File.ReadAllText(Path.Combine(files, "bob-at-example.com", "signature.htm")));
             }
             finally
             {

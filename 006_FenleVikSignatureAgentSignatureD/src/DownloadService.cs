@@ -89,11 +89,11 @@ namespace FenleVik.SignatureAgent.SignatureDownloadService
                     fiveMinuteBlocksElapsed++;
 
                     // Each hour holds 20 five-minute ticks. For example, an interval of 2 hours
-                    // gives 40, so a download happens on the tick where the counter reaches
-                    // exactly 40.
+                    // gives 40, so a download happens on the tick where the counter reaches 40,
+                    // or at once when a lowered interval is already passed.
                     Int32 blocksToDownload = AgentConfiguration.Current.DownloadIntervalHours * 20;
 
-                    if (fiveMinuteBlocksElapsed == blocksToDownload || isInitialDownloadSinceServiceStart)
+                    if (fiveMinuteBlocksElapsed >= blocksToDownload || isInitialDownloadSinceServiceStart)
                     {
                         // could have got double flag, so check for that and cancel out
                         // if already downloading
