@@ -117,69 +117,69 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
             ItemView itemView = new ItemView(1);
             itemView.Traversal = ItemTraversal.Associated;
             FindItemsResults<Item> findItemResults = boundFolder.FindItems(searchFilter, itemView);
-            UserConfiguration userOconfiguration;
+            UserConfiguration userConfiguration;
 
             // No OWA settings folder exists; create it.
             if (findItemResults is null || findItemResults.Items.Count == 0)
             {
-                userOconfiguration = new UserConfiguration(service);
-                userOconfiguration.Save("OWA.UserOptions", folder);
+                userConfiguration = new UserConfiguration(service);
+                userConfiguration.Save("OWA.UserOptions", folder);
             }
 
-            userOconfiguration = UserConfiguration.Bind(
+            userConfiguration = UserConfiguration.Bind(
                 service,
                 "OWA.UserOptions",
                 folder,
                 UserConfigurationProperties.All);
 
-            var setSignatureText = userOconfiguration.Dictionary.ContainsKey("signaturetext");
+            var setSignatureText = userConfiguration.Dictionary.ContainsKey("signaturetext");
 
-            if (userOconfiguration.Dictionary.ContainsKey("signaturehtml"))
+            if (userConfiguration.Dictionary.ContainsKey("signaturehtml"))
             {
-                userOconfiguration.Dictionary["signaturehtml"] = htmlData;
+                userConfiguration.Dictionary["signaturehtml"] = htmlData;
             }
             else
             {
-                userOconfiguration.Dictionary.Add("signaturehtml", htmlData);
+                userConfiguration.Dictionary.Add("signaturehtml", htmlData);
             }
 
             if (setSignatureText)
             {
-                userOconfiguration.Dictionary["signaturetext"] = textData;
+                userConfiguration.Dictionary["signaturetext"] = textData;
             }
             else
             {
-                userOconfiguration.Dictionary.Add("signaturetext", textData);
+                userConfiguration.Dictionary.Add("signaturetext", textData);
             }
 
-            if (userOconfiguration.Dictionary.ContainsKey("autoaddsignature"))
+            if (userConfiguration.Dictionary.ContainsKey("autoaddsignature"))
             {
-                userOconfiguration.Dictionary["autoaddsignature"] = true;
+                userConfiguration.Dictionary["autoaddsignature"] = true;
             }
             else
             {
-                userOconfiguration.Dictionary.Add("autoaddsignature", true);
+                userConfiguration.Dictionary.Add("autoaddsignature", true);
             }
 
-            if (userOconfiguration.Dictionary.ContainsKey("autoaddsignatureonreply"))
+            if (userConfiguration.Dictionary.ContainsKey("autoaddsignatureonreply"))
             {
-                userOconfiguration.Dictionary["autoaddsignatureonreply"] = true;
+                userConfiguration.Dictionary["autoaddsignatureonreply"] = true;
             }
             else
             {
-                userOconfiguration.Dictionary.Add("autoaddsignatureonreply", true);
+                userConfiguration.Dictionary.Add("autoaddsignatureonreply", true);
             }
 
-            if (userOconfiguration.Dictionary.ContainsKey("composemarkup"))
+            if (userConfiguration.Dictionary.ContainsKey("composemarkup"))
             {
-                userOconfiguration.Dictionary["composemarkup"] = 0;
+                userConfiguration.Dictionary["composemarkup"] = 0;
             }
             else
             {
-                userOconfiguration.Dictionary.Add("composemarkup", 0);
+                userConfiguration.Dictionary.Add("composemarkup", 0);
             }
 
-            userOconfiguration.Update();
+            userConfiguration.Update();
 
             return true;
         }

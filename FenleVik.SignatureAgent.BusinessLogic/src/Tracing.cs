@@ -89,7 +89,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic
         /// Gets the event log trace listener.
         /// </summary>
         /// <value>The event log trace listener.</value>
-        private static EventLogTraceListener EventLogEventLogTraceListener
+        private static EventLogTraceListener EventLogTraceListener
         {
             get
             {
@@ -109,14 +109,14 @@ namespace FenleVik.SignatureAgent.BusinessLogic
         {
             lock (syncRoot)
             {
-				if (TraceSwitch.TraceError && !Trace.Listeners.Contains(EventLogEventLogTraceListener))
+				if (TraceSwitch.TraceError && !Trace.Listeners.Contains(EventLogTraceListener))
 				{
 					try
 					{
 						// Added sanity check for appropriately created event source - must be created for the service by the installer/service running under admin privileges
 						if (EventLog.SourceExists(Tracing.EventLogSource))
 						{
-							Trace.Listeners.Add(EventLogEventLogTraceListener);
+							Trace.Listeners.Add(EventLogTraceListener);
 						}
 					}
 					catch (SecurityException exception)

@@ -49,8 +49,8 @@ namespace FenleVik.SignatureAgent.ConfigurationTool
             }
             else
             {
-                UpdateCopyDataStatusDelegate updateTimer = new UpdateCopyDataStatusDelegate(UpdateStatusText);
-                Dispatcher.Invoke(updateTimer, new object[] { percentComplete, currentTaskStatus });
+                UpdateStatusTextDelegate updateStatusTextDelegate = new UpdateStatusTextDelegate(UpdateStatusText);
+                Dispatcher.Invoke(updateStatusTextDelegate, new object[] { percentComplete, currentTaskStatus });
             }
         }
 
@@ -81,7 +81,7 @@ namespace FenleVik.SignatureAgent.ConfigurationTool
         /// <summary>
         /// Delegates for updating status text.
         /// </summary>
-        private delegate void UpdateCopyDataStatusDelegate(int percentComplete, string currentTaskStatus);
+        private delegate void UpdateStatusTextDelegate(int percentComplete, string currentTaskStatus);
 
         /// <summary>
         /// Pushes a nested dispatcher frame and queues ExitFrame at Background priority, which runs

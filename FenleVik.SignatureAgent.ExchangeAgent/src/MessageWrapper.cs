@@ -130,20 +130,20 @@ namespace FenleVik.SignatureAgent.ExchangeAgent
                 return;
             }
 
-            var body2 = emailMessage.Body;
-            var encoding2 = Encoding.GetEncoding(body2.CharsetName);
-            var bodyFormat2 = (MessageBodyFormat)body2.BodyFormat;
+            var messageBody = emailMessage.Body;
+            var bodyEncoding = Encoding.GetEncoding(messageBody.CharsetName);
+            var messageBodyFormat = (MessageBodyFormat)messageBody.BodyFormat;
 
-            using (var rawStream2 = body2.GetContentReadStream())
-            using (var mergedStream2 = body2.GetContentWriteStream())
+            using (var bodyReadStream = messageBody.GetContentReadStream())
+            using (var bodyWriteStream = messageBody.GetContentWriteStream())
             using (
                 var messageParser = MessageParserFactory
                     .Current
                     .GetMessageParser(
-                        bodyFormat2,
-                        rawStream2,
-                        mergedStream2,
-                        encoding2))
+                        messageBodyFormat,
+                        bodyReadStream,
+                        bodyWriteStream,
+                        bodyEncoding))
             {
                 if (IsInternalMessage)
                 {
@@ -154,7 +154,7 @@ namespace FenleVik.SignatureAgent.ExchangeAgent
                         "internal-signature." + messageParser.FileExtension);
                     if (!File.Exists(signaturePath))
                     {
-                        rawStream2.CopyTo(mergedStream2);
+                        bodyReadStream.CopyTo(bodyWriteStream);
                         Tracing.TraceError("Internal signature in {0} format does not exist for sender {1}.", messageParser.FileExtension, senderSmtpAddress);
                         return;
                     }
@@ -173,7 +173,7 @@ namespace FenleVik.SignatureAgent.ExchangeAgent
                         userSignatureFilesFolder, "reply-signature." + messageParser.FileExtension);
                     if (!File.Exists(defaultSignaturePath))
                     {
-                        rawStream2.CopyTo(mergedStream2);
+                        bodyReadStream.CopyTo(bodyWriteStream);
                         Tracing.TraceError("Signature in {0} format does not exist for sender {1}.", messageParser.FileExtension, senderSmtpAddress);
                         return;
                     }
