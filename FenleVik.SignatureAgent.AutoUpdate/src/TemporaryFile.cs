@@ -21,10 +21,9 @@ namespace FenleVik.SignatureAgent.AutoUpdate
         {
             var tempFilename = System.IO.Path.GetRandomFileName();
             var tempFilenameNoExt = tempFilename.Substring(0, tempFilename.Length - 4);
-            var tempFilename2 = tempFilenameNoExt + extension;
 
             // This is probably overkill since we're using a .msi extension but let's use the best practices anyway.
-            var tempFilePath = System.IO.Path.Combine(tempFolder, tempFilename2);
+            var tempFilePath = System.IO.Path.Combine(tempFolder, tempFilenameNoExt + extension);
             while (File.Exists(tempFilePath))
             {
                 return GetTempFilePath(tempFolder, extension);

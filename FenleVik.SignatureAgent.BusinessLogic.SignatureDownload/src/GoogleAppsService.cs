@@ -42,8 +42,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
                 Scope = Scopes,
             };
 
-            var authorizationUrl = OAuthUtil.CreateOAuth2AuthorizationUrl(parameters);
-            return authorizationUrl;
+            return OAuthUtil.CreateOAuth2AuthorizationUrl(parameters);
         }
 
         /// <summary>
@@ -138,19 +137,19 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
                 var authFactory = new GOAuth2RequestFactory("apps", ApplicationName, parameters);
 
                 var domain = GoogleAppsConfiguration.Current.GoogleAppsDomainName;
-                var emailDomain = emailAddress.IndexOf('@');
-                if (domain is null && emailDomain >= 0 && emailDomain < emailAddress.Length)
+                var atPos = emailAddress.IndexOf('@');
+                if (domain is null && atPos >= 0 && atPos < emailAddress.Length)
                 {
-                    domain = emailAddress.Substring(emailDomain + 1, emailAddress.Length - emailDomain - 1);
+                    domain = emailAddress.Substring(atPos + 1, emailAddress.Length - atPos - 1);
                 }
 
                 var emailSettingsService = new GoogleMailSettingsService(domain, ApplicationName);
                 emailSettingsService.RequestFactory = authFactory;
 
                 string useraccount;
-                if (emailDomain >= 0)
+                if (atPos >= 0)
                 {
-                    useraccount = emailAddress.Substring(0, emailDomain);
+                    useraccount = emailAddress.Substring(0, atPos);
                 }
                 else
                 {

@@ -189,8 +189,6 @@ namespace FenleVik.SignatureAgent.BusinessLogic.SignatureDownload
             {
                 throw new WebException("Could not sync any signatures to Office 365. Check that the Office 365 account is a member of the Discovery Management RBAC Role in the Exchange Administration settings. Details:\r\n" + responseException.Message, responseException);
             }
-
-            return null;
         }
     }
 }

@@ -23,9 +23,7 @@ namespace FenleVik.SignatureAgent.BusinessLogic
 		{
 			if (!StringExtensions.IsNullOrWhiteSpace(signatureText))
 			{
-				var convertedHTML = signatureText.Trim();
-
-				return convertedHTML;
+				return signatureText.Trim();
 			}
 
 			return string.Empty;

@@ -233,9 +233,9 @@ namespace FenleVik.SignatureAgent.SignatureDownloadService
 
         protected override void OnStop()
         {
-            // Setting both values to -1 stops further ticks. A callback that is already running
+            // An infinite due time and period stop further ticks. A callback that is already running
             // finishes its work.
-            timer.Change(-1, -1);
+            timer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         #endregion
